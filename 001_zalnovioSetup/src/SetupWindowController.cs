@@ -95,7 +95,7 @@ namespace zalnovio.Setup
             Window.Closing += delegate(object sender, System.ComponentModel.CancelEventArgs e)
             {
                 if (busy) { e.Cancel = true; return; }
-                if (!closing) { e.Cancel = true; Close(false); }
+                if (!closing) { e.Cancel = true; Window.Dispatcher.BeginInvoke(new Action(delegate { Close(false); })); }
             };
             Window.PreviewKeyDown += delegate(object sender, KeyEventArgs e)
             {
