@@ -54,7 +54,7 @@ namespace zalnovio.Setup
                 logo.StreamSource = logoStream;
                 logo.EndInit();
                 logo.Freeze();
-                Control<System.Windows.Controls.Image>("BrandLogo").Source = logo;
+                Control<Image>("BrandLogo").Source = logo;
                 Window.Icon = logo;
             }
 
@@ -72,8 +72,8 @@ namespace zalnovio.Setup
             Window.Title = updating ? "义远小助 更新" : "义远小助 安装程序";
             Control<TextBlock>("Caption").Text = Window.Title;
             Control<TextBlock>("VersionText").Text = "版本 " + state.Read("Version");
-            Control<System.Windows.Controls.TextBox>("DirectoryInput").Text = location;
-            Control<System.Windows.Controls.CheckBox>("PathToggle").IsChecked =
+            Control<TextBox>("DirectoryInput").Text = location;
+            Control<CheckBox>("PathToggle").IsChecked =
                 state.Read("AddToPath", "1") == "1";
             if (updating)
             {
@@ -133,7 +133,7 @@ namespace zalnovio.Setup
             long.TryParse(state.Read("RequiredKB"), out requiredKB);
             string normalized;
             string problem = InstallLocation.Validate(
-                Control<System.Windows.Controls.TextBox>("DirectoryInput").Text,
+                Control<TextBox>("DirectoryInput").Text,
                 state.Read("Executable", "zalnovio.exe"), requiredKB, out normalized);
             if (problem != null)
             {
@@ -141,10 +141,10 @@ namespace zalnovio.Setup
                 else
                 {
                     ShowPage("LocationPage");
-                    Control<TextBlock>("LocationHint").Foreground = (System.Windows.Media.Brush)Window
+                    Control<TextBlock>("LocationHint").Foreground = (Brush)Window
                         .FindResource("ErrorBrush");
                     Control<TextBlock>("LocationHint").Text = problem;
-                    Control<System.Windows.Controls.TextBox>("DirectoryInput").Focus();
+                    Control<TextBox>("DirectoryInput").Focus();
                 }
                 return false;
             }
@@ -157,10 +157,10 @@ namespace zalnovio.Setup
             using (var dialog = new Forms.FolderBrowserDialog())
             {
                 dialog.Description = "选择义远小助的专用安装文件夹";
-                if (Directory.Exists(Control<System.Windows.Controls.TextBox>("DirectoryInput").Text))
-                    dialog.SelectedPath = Control<System.Windows.Controls.TextBox>("DirectoryInput").Text;
+                if (Directory.Exists(Control<TextBox>("DirectoryInput").Text))
+                    dialog.SelectedPath = Control<TextBox>("DirectoryInput").Text;
                 if (dialog.ShowDialog(new WindowOwner(Window)) == Forms.DialogResult.OK)
-                    Control<System.Windows.Controls.TextBox>("DirectoryInput").Text = dialog.SelectedPath;
+                    Control<TextBox>("DirectoryInput").Text = dialog.SelectedPath;
             }
         }
 
@@ -247,11 +247,11 @@ namespace zalnovio.Setup
             Control<Button>("CloseButton").IsEnabled = true;
             Control<TextBlock>("FinishTitle").Text = updating ? "更新未完成" : "安装未完成";
             Control<TextBlock>("FinishTitle").Foreground =
-                (System.Windows.Media.Brush)Window.FindResource("ErrorBrush");
+                (Brush)Window.FindResource("ErrorBrush");
             Control<TextBlock>("FinishDescription").Text = message;
             Control<Button>("LaunchButton").Visibility = Visibility.Collapsed;
-            Control<System.Windows.Controls.Button>("DoneButton").Content = "关闭";
-            Control<System.Windows.Controls.Button>("DoneButton").Margin = new System.Windows.Thickness(0);
+            Control<Button>("DoneButton").Content = "关闭";
+            Control<Button>("DoneButton").Margin = new Thickness(0);
             ShowPage("FinishPage");
             Control<Button>("DoneButton").Focus();
         }
