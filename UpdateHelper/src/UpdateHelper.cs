@@ -33,7 +33,7 @@ internal static class UpdateHelper
     private static int Main(string[] args)
     {
         var requested = false;
-        var success = false;
+        var applicationExited = false;
         string appPath = null;
         try
         {
@@ -63,7 +63,7 @@ internal static class UpdateHelper
                 requested = true;
                 if (!parent.WaitForExit(120000))
                     throw new TimeoutException("Yan did not exit within 120 seconds. Installation was not started.");
-                success = true;
+                applicationExited = true;
             }
 
             using (var stream = new FileStream(source, FileMode.Open, FileAccess.Read, FileShare.Read))
@@ -99,7 +99,7 @@ internal static class UpdateHelper
                 catch { }
                 return 1;
             }
-            if (success && File.Exists(appPath))
+            if (applicationExited && File.Exists(appPath))
             {
                 try
                 {

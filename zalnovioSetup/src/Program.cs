@@ -17,8 +17,8 @@ namespace zalnovio.Setup
             try
             {
                 Application application = new Application { ShutdownMode = ShutdownMode.OnMainWindowClose };
-                using (SetupWindowController window = new SetupWindowController(new SetupState(args[0]), preview))
-                    return application.Run(window.Window);
+                using (SetupWindowController controller = new SetupWindowController(new SetupState(args[0]), preview))
+                    return application.Run(controller.Window);
             }
             catch (Exception error)
             {

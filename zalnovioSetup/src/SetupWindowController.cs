@@ -61,13 +61,13 @@ namespace zalnovio.Setup
             updating = state.Read("Updated") == "1";
             double logicalWidth = updating ? 490 : 644;
             double logicalHeight = updating ? 266 : 512;
-            double display = Math.Min(1.0,
+            double scale = Math.Min(1.0,
                 Math.Min((SystemParameters.WorkArea.Width - 32) / logicalWidth,
                          (SystemParameters.WorkArea.Height - 32) / logicalHeight));
             Control<Border>("Frame").Width = logicalWidth;
             Control<Border>("Frame").Height = logicalHeight;
-            Window.Width = logicalWidth * display;
-            Window.Height = logicalHeight * display;
+            Window.Width = logicalWidth * scale;
+            Window.Height = logicalHeight * scale;
             location = state.Read("InstallDir");
             Window.Title = updating ? "义远小助 更新" : "义远小助 安装程序";
             Control<TextBlock>("Caption").Text = Window.Title;

@@ -50,9 +50,9 @@ namespace zalnovio.Setup
             {
                 if (string.IsNullOrEmpty(roaming) || !Regex.IsMatch(roaming, @"^[A-Za-z]:\\"))
                     return 1;
-                string roots = Path.Combine(Path.GetFullPath(roaming), profile, "updates");
+                string updates = Path.Combine(Path.GetFullPath(roaming), profile, "updates");
                 Stack<string> chain = new Stack<string>();
-                for (DirectoryInfo scan = new DirectoryInfo(roots); scan.Parent != null; scan = scan.Parent)
+                for (DirectoryInfo scan = new DirectoryInfo(updates); scan.Parent != null; scan = scan.Parent)
                     chain.Push(scan.FullName);
                 while (chain.Count > 0)
                 {
@@ -62,7 +62,7 @@ namespace zalnovio.Setup
                 }
 
                 bool complete = true;
-                foreach (string directory in Directory.GetDirectories(roots))
+                foreach (string directory in Directory.GetDirectories(updates))
                 {
                     string id = Path.GetFileName(directory);
                     bool staged = Regex.IsMatch(id, @"\Ainstall-[A-Za-z0-9]{6}\z");
@@ -94,7 +94,7 @@ namespace zalnovio.Setup
                     catch (UnauthorizedAccessException) { complete = false; }
                 }
                 if (complete)
-                    complete = DeleteRegularFile(Path.Combine(roots, "latest-install.json"));
+                    complete = DeleteRegularFile(Path.Combine(updates, "latest-install.json"));
                 return complete ? 0 : 1;
             }
             catch (Exception) { return 1; }
