@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Runtime.InteropServices;
+using System.Security.AccessControl;
 using System.Text.RegularExpressions;
 using Microsoft.Win32.SafeHandles;
 
@@ -10,13 +11,13 @@ namespace zalnovio.Setup
     internal static class UpdateCacheCleanup
     {
         [DllImport("kernel32.dll", CharSet = CharSet.Unicode, SetLastError = true)]
-        static extern SafeFileHandle CreateFile(string path, uint access, uint share, IntPtr security,
-            uint creation, uint flags, IntPtr template);
+        static extern SafeFileHandle CreateFile(string path, FileSystemRights access, FileShare share,
+            IntPtr security, FileMode creation, uint flags, IntPtr template);
 
         static SafeFileHandle Pin(string path)
         {
-            SafeFileHandle handle = CreateFile(path, 0x80, 1, IntPtr.Zero, 3, 0x02000000 | 0x00200000,
-                IntPtr.Zero);
+            SafeFileHandle handle = CreateFile(path, FileSystemRights.ReadAttributes, FileShare.Read, IntPtr.Zero,
+                FileMode.Open, 0x02000000 | 0x00200000, IntPtr.Zero);
             if (handle.IsInvalid)
             {
                 int error = Marshal.GetLastWin32Error();
